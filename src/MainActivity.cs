@@ -29,7 +29,7 @@ using CSImageUpload.CSImageUploadWS;
 
 namespace CSImageUpload
 {
-    [Activity(Label = "@string/ApplicationName", Icon = "@drawable/ic_dcsicon", Name = "com.calnenex.droid.CSImageUpload", ScreenOrientation = ScreenOrientation.Portrait)]
+    [Activity(Label = "@string/ApplicationName", MainLauncher = true, Icon = "@drawable/ic_dcsicon", Name = "com.calnenex.droid.CSImageUpload", ScreenOrientation = ScreenOrientation.Portrait)]
     public class MainActivity : Activity
     {
 
@@ -558,7 +558,7 @@ namespace CSImageUpload
 
                         oRegister.Show();
                     }
-                    else
+                    else if ( bContinue )
                     {
                         DisplayAlertMsg("Unable to Register", "There is no Network Connectivity", false);
                     }
