@@ -228,9 +228,10 @@ namespace Android.App
                     continue;
                 if (oWords[0] == "quit")
                     break;
-                if (oWords[0] == "wait")
+                double dSeconds;
+                if (oWords[0] == "wait" && oWords.Length > 1 && double.TryParse(oWords[1], NumberStyles.Float, CultureInfo.InvariantCulture, out dSeconds))
                 {
-                    Thread.Sleep((int)(double.Parse(oWords[1], CultureInfo.InvariantCulture) * 1000));
+                    Thread.Sleep((int)(dSeconds * 1000));
                     continue;
                 }
                 var oDone = new ManualResetEventSlim();
@@ -277,8 +278,8 @@ namespace Android.App
                 oView.PerformClick();
             else if (oWords[0] == "type" && oView is EditText oEdit)
                 oEdit.Text = oWords.Length > 2 ? oWords[2] : "";
-            else if (oWords[0] == "select" && oView is AdapterView oList && oWords.Length > 2)
-                oList.Select(int.Parse(oWords[2]));
+            else if (oWords[0] == "select" && oView is AdapterView oList && oWords.Length > 2 && int.TryParse(oWords[2], out int iPosition))
+                oList.Select(iPosition);
             else
                 Print("? " + oWords[0] + " does not fit " + oView.GetType().Name);
         }
