@@ -75,32 +75,34 @@ namespace CSImageUpload
             int iRemaining = 1;
             try
             {
-                SQLiteConnection conn = new SQLiteConnection(m_sDBPath, true);
-                CSImageUpload.CSImageUploadWS.UploadService oWebSvc = new CSImageUpload.CSImageUploadWS.UploadService();
-                oWebSvc.Url = m_sWebServiceURL;
-
-                ConnectivityManager cm = (ConnectivityManager)GetSystemService(Context.ConnectivityService);
-                NetworkInfo oNetwork = cm.ActiveNetworkInfo;
-                bool bNetwork = (oNetwork != null && oNetwork.IsConnected);
-                bool bWifi = cm.GetNetworkInfo(ConnectivityType.Wifi).IsConnected;
-
-                var oUploads = conn.Query<SQLUpload>("SELECT * FROM SQLUpload WHERE UploadStatus BETWEEN ? AND ? ORDER BY UploadID", Constants.UPLOAD_STATUS_QUEUED_LOCAL, Constants.UPLOAD_STATUS_VERIFIED);
-                foreach (SQLUpload oUpload in oUploads)
+                using (SQLiteConnection conn = new SQLiteConnection(m_sDBPath, true))
                 {
-                    if (!bNetwork || (!bWifi && conn.ExecuteScalar<int>("SELECT COUNT(*) FROM SQLOverrideWifiUploadIDs WHERE UploadID = ?", oUpload.UploadID) == 0))
-                        continue;
+                    CSImageUpload.CSImageUploadWS.UploadService oWebSvc = new CSImageUpload.CSImageUploadWS.UploadService();
+                    oWebSvc.Url = m_sWebServiceURL;
 
-                    try
+                    ConnectivityManager cm = (ConnectivityManager)GetSystemService(Context.ConnectivityService);
+                    NetworkInfo oNetwork = cm.ActiveNetworkInfo;
+                    bool bNetwork = (oNetwork != null && oNetwork.IsConnected);
+                    bool bWifi = cm.GetNetworkInfo(ConnectivityType.Wifi).IsConnected;
+
+                    var oUploads = conn.Query<SQLUpload>("SELECT * FROM SQLUpload WHERE UploadStatus BETWEEN ? AND ? ORDER BY UploadID", Constants.UPLOAD_STATUS_QUEUED_LOCAL, Constants.UPLOAD_STATUS_VERIFIED);
+                    foreach (SQLUpload oUpload in oUploads)
                     {
-                        ProcessUpload(conn, oWebSvc, oUpload);
+                        if (!bNetwork || (!bWifi && conn.ExecuteScalar<int>("SELECT COUNT(*) FROM SQLOverrideWifiUploadIDs WHERE UploadID = ?", oUpload.UploadID) == 0))
+                            continue;
+
+                        try
+                        {
+                            ProcessUpload(conn, oWebSvc, oUpload);
+                        }
+                        catch (System.Exception e)
+                        {
+                            Android.Util.Log.Error(Constants.LOG_TAG, "UploadService.ProcessUploads - UploadID {0}: {1}", oUpload.UploadID, e.Message);
+                        }
                     }
-                    catch (System.Exception e)
-                    {
-                        Android.Util.Log.Error(Constants.LOG_TAG, "UploadService.ProcessUploads - UploadID {0}: {1}", oUpload.UploadID, e.Message);
-                    }
+
+                    iRemaining = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM SQLUpload WHERE UploadStatus BETWEEN ? AND ?", Constants.UPLOAD_STATUS_QUEUED_LOCAL, Constants.UPLOAD_STATUS_VERIFIED);
                 }
-
-                iRemaining = conn.ExecuteScalar<int>("SELECT COUNT(*) FROM SQLUpload WHERE UploadStatus BETWEEN ? AND ?", Constants.UPLOAD_STATUS_QUEUED_LOCAL, Constants.UPLOAD_STATUS_VERIFIED);
             }
             catch (System.Exception e)
             {
