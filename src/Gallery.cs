@@ -156,6 +156,7 @@ namespace CSImageUpload
                     m_oUserList.Add(gi);
                 }
             }
+            cursor.Close();
             m_oAdapter = new GalleryAdapter(this, m_oUserList);
             grdPhotos = FindViewById<GridView>(Resource.Id.Gallery_Photos);
             grdPhotos.SetNumColumns(3);
@@ -294,8 +295,9 @@ namespace CSImageUpload
                         {
                             Spinner oSpinner = (Spinner)llAdditionalFields.GetChildAt(i);
                             // The selected list item is used as the value. A single-item list,
-                            // whose spinner is disabled, still returns its only item.
-                            sInputValue = oSpinner.GetItemAtPosition(oSpinner.SelectedItemPosition).ToString();
+                            // whose spinner is disabled, still returns its only item; an empty
+                            // list gives no value.
+                            sInputValue = oSpinner.GetItemAtPosition(oSpinner.SelectedItemPosition)?.ToString() ?? "";
                             if (sInputValue.Length > 0)
                             {
                                 m_oAdditionalFieldNames.Add(m_oAdditionalFields[iFieldIndex].ColumnName);
@@ -380,6 +382,7 @@ namespace CSImageUpload
 
                     m_oAdditionalFields.Add(oField);
                 }
+                cnx.Close();
 
                 // The gray divider is added only when there are fields to separate from the
                 // summary text.

@@ -178,6 +178,7 @@ namespace CSImageUpload
             AGLConn.CreateTable<SQLConfigurationFieldListItems>();
             AGLConn.CreateTable<SQLOverrideWifiUploadIDs>();
             AGLConn.CreateTable<SQLApplicationUpdate>();
+            AGLConn.Close();
 
             int iRet = 0;
 
@@ -264,7 +265,7 @@ namespace CSImageUpload
                                 
                 m_sCaseID = this.txtCaseID.Text;
                 
-                if ( m_bDisplayCaseTypeOnMainActivity )
+                if ( m_bDisplayCaseTypeOnMainActivity && spnCaseType.SelectedItemPosition >= 0 )
                     m_sCaseType = m_oCaseTypeList[ spnCaseType.SelectedItemPosition];
 
                 if ( m_bDuplicateCaseIdEntry )
@@ -339,6 +340,7 @@ namespace CSImageUpload
 
                     var cmd = conn.CreateCommand("SELECT COUNT(*) FROM SQLUpload");
                     iUploadCount = cmd.ExecuteScalar<int>();
+                    conn.Close();
                 }
                 catch ( SQLiteException e1 )
                 {
@@ -460,6 +462,7 @@ namespace CSImageUpload
                         //
                         // Get Site Codes from Web Service
                         //
+                        iRet = -1;
                         try
                         {
                             sJSON = m_oWebSvc.GetSiteCodes(m_sDeviceID);
@@ -1093,6 +1096,7 @@ namespace CSImageUpload
             Android.Util.Log.Debug(Constants.LOG_TAG, "MainActivity.QueueUpload - UPDATE SQLUpload SET UploadStatus = {0}, ImageCount = {1} WHERE UploadID = {2}", 1, iFileLoop, iUploadID);
 
             conn.Execute("UPDATE SQLUpload SET UploadStatus = ?, ImageCount = ? WHERE UploadID = ?", 1, iFileLoop, iUploadID);
+            conn.Close();
 
             this.RunOnUiThread(() => this.DisplayToastMsg(iFileLoop.ToString() + " images queued for upload", ToastLength.Long, GravityFlags.Bottom | GravityFlags.CenterHorizontal, 0, 50));
         }
@@ -1220,6 +1224,7 @@ namespace CSImageUpload
             Android.Util.Log.Debug(Constants.LOG_TAG, "MainActivity.RegisterDevice - UPDATE SQLDeviceRegistration SET PersonName = {0}, AgencyName = {1}, Email = {2}, RegistrationStatus = {3}, DTStatus = {4} WHERE RegistrationID = {5}", m_sPersonName, m_sAgencyName, m_sEmail, m_iDeviceRegistrationStatus, sDTStamp, iRegID);
 
             conn.Execute("UPDATE SQLDeviceRegistration SET PersonName = ?, AgencyName = ?, Email = ?, RegistrationStatus = ?, DTStatus = ?, RegistrationMsg = ? WHERE RegistrationID = ?", m_sPersonName, m_sAgencyName, m_sEmail, m_iDeviceRegistrationStatus, sDTStamp, m_sRegistrationMsg, iRegID);
+            conn.Close();
 
             this.RunOnUiThread(() => SetProgressBar(true, "Verifying Registration") );
             this.RunOnUiThread(() => GetRegistrationInfo());
@@ -1351,6 +1356,7 @@ namespace CSImageUpload
 
 
             }
+            conn.Close();
 
             this.RunOnUiThread(() =>
             {
@@ -1461,6 +1467,7 @@ namespace CSImageUpload
                     }
                 }
             }
+            conn.Close();
         }
 
         //----------------------------------------------------------------------
@@ -1495,6 +1502,7 @@ namespace CSImageUpload
                     Android.Util.Log.Error(Constants.LOG_TAG, "MainActivity.GetRegistrationInfo - Registered DeviceID and local DeviceID do not match");
                     m_iDeviceRegistrationStatus = 4;
                     lblErrorMsg.Text = "DEVICE ID IS INVALID";
+                    conn.Close();
                     return;
                 }
 
@@ -1578,6 +1586,7 @@ namespace CSImageUpload
                     }
                 }
             }
+            conn.Close();
 
 
             if ( m_iDeviceRegistrationStatus == 4 )
@@ -2137,6 +2146,7 @@ namespace CSImageUpload
                 }
 
             }
+            conn.Close();
             return iRet;
         }
 
@@ -2187,6 +2197,7 @@ namespace CSImageUpload
 
             int iUploadsPending = 0;
             iUploadsPending = conn.CreateCommand("SELECT COUNT(*) FROM SQLUpload WHERE UploadStatus NOT IN (?, ?, ?)", 4, 5, 8).ExecuteScalar<int>();
+            conn.Close();
 
             if ( iUploadsPending > 0)
             {
@@ -2290,6 +2301,11 @@ namespace CSImageUpload
                 if ( e.Error != null )
                 {
                     m_sLastError = "Error downloading update file: " + e.Error.Message.ToString();
+                    this.RunOnUiThread(() =>
+                    {
+                        SetProgressBar( false, "");
+                        DisplayToastMsg(m_sLastError, ToastLength.Long, GravityFlags.Bottom | GravityFlags.CenterHorizontal, 0, 20);
+                    });
                     return;
                 }
 

@@ -42,6 +42,7 @@ namespace CSImageUpload
                 lblUpload.Text = String.Format("{0}: {1}  {2}  {3} images  {4}", sCaseID_LABEL, oUpload.CaseID, oUpload.DTInserted, oUpload.ImageCount, StatusNames[oUpload.UploadStatus]);
                 llUploadStatus.AddView(lblUpload);
             }
+            conn.Close();
 
             Android.Util.Log.Debug(Constants.LOG_TAG, "UploadStatus.OnCreate - {0} uploads listed", llUploadStatus.ChildCount);
         }

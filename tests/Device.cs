@@ -26,6 +26,7 @@ namespace CSImageUpload.Tests
         public string Network = "wifi";
         public string Url;
         Process m_oServer;
+        Process m_oApp;
 
         public Device()
         {
@@ -103,7 +104,7 @@ namespace CSImageUpload.Tests
         /// <summary>Runs the app with the user's commands, one a line, and returns what the screen printed.</summary>
         public string Run(params string[] oCommands)
         {
-            Process oApp = Mono("example.exe", Url, oStart =>
+            Process oApp = m_oApp = Mono("example.exe", Url, oStart =>
             {
                 oStart.EnvironmentVariables["HOME"] = Home;
                 oStart.EnvironmentVariables["ANDROID_ID"] = DeviceID;
@@ -116,6 +117,13 @@ namespace CSImageUpload.Tests
             if (!oApp.WaitForExit(30000) || oApp.ExitCode != 0)
                 throw new Exception("The app did not end well:\n" + sOutput);
             return sOutput;
+        }
+
+        /// <summary>How many handles the running app holds open on its database.</summary>
+        public int DatabaseHandles()
+        {
+            var oFind = Process.Start(new ProcessStartInfo("find", "/proc/" + m_oApp.Id + "/fd -lname *CSImageUpload.db*") { UseShellExecute = false, RedirectStandardOutput = true });
+            return oFind.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Length;
         }
 
         Process Mono(string sProgram, string sArgs, Action<ProcessStartInfo> oSetup = null)

@@ -60,11 +60,29 @@ namespace CSImageUpload.Tests
         }
 
         [Fact]
+        public void Registration_ReportsAFailedSiteCodeRequestAfterAnUnsuccessfulPull()
+        {
+            using (var oDevice = new Device())
+            {
+                oDevice.Option("PullServerRegistration", "true");
+                oDevice.Data.Remove("sites");
+                oDevice.StartServer();
+
+                string sScreen = oDevice.Run("tap btnDeviceRegistration");
+
+                Assert.Contains("Toast: Attempt to pull registration from server was unsuccessful", sScreen);
+                Assert.Contains("Toast: Communication failed during Registration", sScreen);
+                Assert.DoesNotContain("Dialog: Device Registration", sScreen);
+            }
+        }
+
+        [Fact]
         public void CaseEntry_ChecksLengthPatternAndTheSecondEntry()
         {
             using (var oDevice = new Device())
             {
                 oDevice.Option("DuplicateCaseIdEntry", "Y");
+                oDevice.Option("DisplayCaseTypeOnMainActivity", "Y");
                 oDevice.StartServer().Registered();
 
                 string sScreen = oDevice.Run("screen", "type txtCaseID 26-1", "tap btnLaunchGallery", "type txtCaseID 26-12345678", "tap btnLaunchGallery",
@@ -84,14 +102,17 @@ namespace CSImageUpload.Tests
         [Fact]
         public void Gallery_ConfirmChecksRequiredAndLengthBeforeReturning()
         {
-            using (var oDevice = new Device().StartServer().Registered())
+            using (var oDevice = new Device())
             {
+                ((JArray)oDevice.Data["configurationfields"]).Add(new JObject { ["sortindex"] = 4, ["columnname"] = "Unit", ["prompt"] = "Unit", ["datatype"] = "list", ["minlength"] = 0, ["maxlength"] = 0 });
+                oDevice.StartServer().Registered();
                 oDevice.AddImage("one.jpg", "one", 1);
 
                 string sScreen = oDevice.Run("type txtCaseID 26-1234", "tap btnLaunchGallery", "select Gallery_Photos 0", "tap btnMakeSelection", "screen",
                     "type 7 12", "tap btnConfirmOK", "type 6 B", "type 7 1234567", "tap btnConfirmOK", "type 6 Bob", "type 7 12", "tap btnConfirmOK");
 
                 Assert.Contains("lblSelected \"Selected image will upload to\"", sScreen);
+                Assert.Contains("Spinner []", sScreen);
                 Assert.Contains("Toast: Enter required fields before uploading", sScreen);
                 Assert.Contains("Toast: Officer Name (min length: 2), Badge Number (max length: 6)", sScreen);
                 Assert.Contains("Toast: 1 images queued for upload", sScreen);
@@ -181,6 +202,19 @@ namespace CSImageUpload.Tests
                 using (var oConn = oDevice.Db())
                     Assert.Equal(Constants.UPLOAD_STATUS_COMPLETE, oConn.Table<SQLUpload>().Single().UploadStatus);
                 Assert.Equal("the real bytes", File.ReadAllText(Path.Combine(oDevice.Store, "files", iServerUploadID.ToString(), "1_img.jpg")));
+            }
+        }
+
+        [Fact]
+        public void MainScreen_HoldsNoDatabaseHandleBetweenRefreshes()
+        {
+            using (var oDevice = new Device().StartServer().Registered())
+            {
+                var oRun = System.Threading.Tasks.Task.Run(() => oDevice.Run("wait 8"));
+                System.Threading.Thread.Sleep(7000);
+
+                Assert.Equal(0, oDevice.DatabaseHandles());
+                oRun.Wait();
             }
         }
 

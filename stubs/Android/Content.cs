@@ -169,6 +169,11 @@ namespace Android.Content
                 m_iPosition = position;
                 return position >= 0 && position < m_oRows.Count;
             }
+
+            public void Close()
+            {
+                m_oRows.Clear();
+            }
         }
     }
 }
@@ -191,6 +196,7 @@ namespace Android.Database
         bool MoveToPosition(int position);
         int GetInt(int columnIndex);
         string GetString(int columnIndex);
+        void Close();
     }
 }
 

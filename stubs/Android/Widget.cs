@@ -216,7 +216,7 @@ namespace Android.Widget
 
         public Java.Lang.Object GetItemAtPosition(int position)
         {
-            return new Java.Lang.String(Adapter.ItemAt(position).ToString());
+            return position < 0 ? null : new Java.Lang.String(Adapter.ItemAt(position).ToString());
         }
 
         internal override void Select(int iPosition)
