@@ -206,15 +206,15 @@ namespace CSImageUpload.Tests
         }
 
         [Fact]
-        public void MainScreen_HoldsNoDatabaseHandleBetweenRefreshes()
+        public async System.Threading.Tasks.Task MainScreen_HoldsNoDatabaseHandleBetweenRefreshes()
         {
             using (var oDevice = new Device().StartServer().Registered())
             {
                 var oRun = System.Threading.Tasks.Task.Run(() => oDevice.Run("wait 8"));
-                System.Threading.Thread.Sleep(7000);
+                await System.Threading.Tasks.Task.Delay(7000);
 
                 Assert.Equal(0, oDevice.DatabaseHandles());
-                oRun.Wait();
+                await oRun;
             }
         }
 
