@@ -326,7 +326,7 @@ namespace CSImageUpload
                     intent.PutExtra( Constants.CASE_TYPE_LABEL, m_sCaseType_LABEL );
                     intent.PutStringArrayListExtra( Constants.VALID_EXTENSIONS, m_oValidFileExtensions );
 
-                    StartActivityForResult ( intent, 2 );
+                    StartActivityForResult ( intent, Constants.ACTIVITY_REQUEST_Gallery );
                 }
             };
 
@@ -378,7 +378,7 @@ namespace CSImageUpload
 
                 bool bContinue = true;
 
-                if (m_iDeviceRegistrationStatus == 1)
+                if (m_iDeviceRegistrationStatus == Constants.REG_STATUS_PENDING)
                 {
                     var toast = Toast.MakeText(this, "Registration is currently PENDING and cannot be updated", ToastLength.Long);
                     toast.SetGravity(GravityFlags.Center, 0, 0);
@@ -389,7 +389,7 @@ namespace CSImageUpload
                     //
                     // If Device is registered, See if registration exists on Server
                     //
-                    if (m_iDeviceRegistrationStatus == 0 && this.m_bPullServerRegistration && IsNetworkConnected())
+                    if (m_iDeviceRegistrationStatus == Constants.REG_STATUS_UNREGISTERED && this.m_bPullServerRegistration && IsNetworkConnected())
                     {
                         try
                         {
@@ -417,7 +417,7 @@ namespace CSImageUpload
 
                         if (iRet == 1)
                         {
-                            if (m_iDeviceRegistrationStatus == 2)
+                            if (m_iDeviceRegistrationStatus == Constants.REG_STATUS_APPROVED)
                             {
                                 // If Device Verification is APPROVED, Skip on to Registration Info Confirmation
                                 //
@@ -728,7 +728,7 @@ namespace CSImageUpload
 
             }
 
-            if ( this.m_iDeviceRegistrationStatus == 2 )
+            if ( this.m_iDeviceRegistrationStatus == Constants.REG_STATUS_APPROVED )
             {
                 LaunchUpload();
             }
@@ -762,7 +762,7 @@ namespace CSImageUpload
                 spnCaseType.Enabled = false;
             }
 
-            else if (RegistrationStatus == 2)
+            else if (RegistrationStatus == Constants.REG_STATUS_APPROVED)
             {
                 txtCaseID.Enabled = true;
                 btnLaunchGallery.Enabled = true;
@@ -784,7 +784,7 @@ namespace CSImageUpload
                 txtCaseIDConfirm.Enabled = false;
                 spnCaseType.Enabled = false;
 
-                if (RegistrationStatus == 0)
+                if (RegistrationStatus == Constants.REG_STATUS_UNREGISTERED)
                 {
                     lblErrorMsg.SetTextColor(Android.Graphics.Color.Yellow);
 
@@ -795,12 +795,12 @@ namespace CSImageUpload
                     lblEmail.Text = "";
 
                 }
-                else if (RegistrationStatus == 1)
+                else if (RegistrationStatus == Constants.REG_STATUS_PENDING)
                 {
                     lblErrorMsg.Text = "Registration Pending";
                     lblErrorMsg.SetTextColor(Android.Graphics.Color.Green);
                 }
-                else if (RegistrationStatus == 3)
+                else if (RegistrationStatus == Constants.REG_STATUS_NOT_APPROVED)
                 {
                     lblErrorMsg.SetTextColor(Android.Graphics.Color.Red);
 
@@ -810,13 +810,13 @@ namespace CSImageUpload
                     lblAgencyName.Text = "";
                     lblEmail.Text = "";
                 }
-                else if (RegistrationStatus == 4)
+                else if (RegistrationStatus == Constants.REG_STATUS_DISABLED)
                 {
                     lblErrorMsg.Text = m_sDeviceMsg.Length == 0 ? "Device Disabled" : m_sDeviceMsg;
                     lblErrorMsg.SetTextColor(Android.Graphics.Color.Red);
                     this.btnDeviceRegistration.Enabled = false;
                 }
-                else if (RegistrationStatus == 5)
+                else if (RegistrationStatus == Constants.REG_STATUS_FAILED)
                 {
                     lblErrorMsg.SetTextColor(Android.Graphics.Color.Yellow);
 
@@ -883,7 +883,7 @@ namespace CSImageUpload
                 this.lblConnectivity.SetTextColor(Android.Graphics.Color.Green);
             }
 
-            if ( m_iDeviceRegistrationStatus == 0 || m_iDeviceRegistrationStatus == 5 )
+            if ( m_iDeviceRegistrationStatus == Constants.REG_STATUS_UNREGISTERED || m_iDeviceRegistrationStatus == Constants.REG_STATUS_FAILED )
             {
                 this.lblConnectivity.Visibility = ViewStates.Invisible;
             }
@@ -922,7 +922,7 @@ namespace CSImageUpload
             
             switch (requestCode)
             {
-                case 3:
+                case Constants.ACTIVITY_REQUEST_UpdateApplication:
                     bool bUpdateStatus = false;
                     if (resultCode != Result.Canceled)
                     {
@@ -951,7 +951,7 @@ namespace CSImageUpload
                     m_oUpdateIntent.Dispose();
                     m_oUpdateIntent = null;
                     break;
-                case 2:
+                case Constants.ACTIVITY_REQUEST_Gallery:
                     if (resultCode == Result.Ok)
                     {
                         m_oImgUploadList = data.GetStringArrayListExtra(Constants.INTENT_RESULT_ImageList);
@@ -1046,7 +1046,7 @@ namespace CSImageUpload
                 UserName = m_sUsername,
                 EmailReceipt = m_sEmail,
                 DTInserted = sDTStamp,
-                UploadStatus = 0,
+                UploadStatus = Constants.UPLOAD_STATUS_WAITING_FOR_FILES,
                 ServerUploadID = 0,
                 AdditionalFields = sAdditionalFields,
             };
@@ -1065,7 +1065,7 @@ namespace CSImageUpload
                     FileID = iFileLoop,
                     FilePath = m_oImgUploadList[iFileLoop - 1],
                     FileHash = Constants.FILE_HASH_DEFAULT,
-                    FileStatus = 0,
+                    FileStatus = Constants.FILE_STATUS_QUEUED_LOCAL,
                 };
                 conn.Insert(oFile);
 
@@ -1093,9 +1093,9 @@ namespace CSImageUpload
             // Update SQLUpload.UploadStatus to 'Queued' ( 0 = Pending, 1 = Queued ).  The queued status
             // indicates to the UploadProcessing service that this Upload Request can be processed.
             //----------------------------------------------------------------------
-            Android.Util.Log.Debug(Constants.LOG_TAG, "MainActivity.QueueUpload - UPDATE SQLUpload SET UploadStatus = {0}, ImageCount = {1} WHERE UploadID = {2}", 1, iFileLoop, iUploadID);
+            Android.Util.Log.Debug(Constants.LOG_TAG, "MainActivity.QueueUpload - UPDATE SQLUpload SET UploadStatus = {0}, ImageCount = {1} WHERE UploadID = {2}", Constants.UPLOAD_STATUS_QUEUED_LOCAL, iFileLoop, iUploadID);
 
-            conn.Execute("UPDATE SQLUpload SET UploadStatus = ?, ImageCount = ? WHERE UploadID = ?", 1, iFileLoop, iUploadID);
+            conn.Execute("UPDATE SQLUpload SET UploadStatus = ?, ImageCount = ? WHERE UploadID = ?", Constants.UPLOAD_STATUS_QUEUED_LOCAL, iFileLoop, iUploadID);
             conn.Close();
 
             this.RunOnUiThread(() => this.DisplayToastMsg(iFileLoop.ToString() + " images queued for upload", ToastLength.Long, GravityFlags.Bottom | GravityFlags.CenterHorizontal, 0, 50));
@@ -1154,7 +1154,7 @@ namespace CSImageUpload
                 Username = sUserName,
                 Password = sPassword,
                 Email = sEmail,
-                RegistrationStatus = 0,
+                RegistrationStatus = Constants.REG_STATUS_UNREGISTERED,
             };
             conn.Insert(oReg);
             iRegID = conn.CreateCommand("SELECT MAX(RegistrationID) FROM SQLDeviceRegistration").ExecuteScalar<int>();
@@ -1196,7 +1196,7 @@ namespace CSImageUpload
                     this.m_sAgencyName = "";
                     this.m_sPersonName = "";
                     this.m_sEmail = "";
-                    this.m_iDeviceRegistrationStatus = 5;
+                    this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_FAILED;
 
                     this.RunOnUiThread(() =>
                     {
@@ -1205,16 +1205,16 @@ namespace CSImageUpload
                 }
             }
 
-            if ( m_iDeviceRegistrationStatus == 3 ||
-                 m_iDeviceRegistrationStatus == 5 || 
-                 m_iDeviceRegistrationStatus == 4 )
+            if ( m_iDeviceRegistrationStatus == Constants.REG_STATUS_NOT_APPROVED ||
+                 m_iDeviceRegistrationStatus == Constants.REG_STATUS_FAILED || 
+                 m_iDeviceRegistrationStatus == Constants.REG_STATUS_DISABLED )
             {
                 this.m_sAgencyName = "";
                 this.m_sPersonName = "";
                 this.m_sEmail = "";
 
-                if ( m_iDeviceRegistrationStatus == 3 || m_iDeviceRegistrationStatus == 4 )
-                    this.DisplayAlertMsg( "Registration " + (m_iDeviceRegistrationStatus == 4 ? " Denied" : " Rejected"), m_sLastError, false );
+                if ( m_iDeviceRegistrationStatus == Constants.REG_STATUS_NOT_APPROVED || m_iDeviceRegistrationStatus == Constants.REG_STATUS_DISABLED )
+                    this.DisplayAlertMsg( "Registration " + (m_iDeviceRegistrationStatus == Constants.REG_STATUS_DISABLED ? " Denied" : " Rejected"), m_sLastError, false );
             }
 
 
@@ -1500,13 +1500,13 @@ namespace CSImageUpload
                 if ( sDeviceID != m_sDeviceID )
                 {
                     Android.Util.Log.Error(Constants.LOG_TAG, "MainActivity.GetRegistrationInfo - Registered DeviceID and local DeviceID do not match");
-                    m_iDeviceRegistrationStatus = 4;
+                    m_iDeviceRegistrationStatus = Constants.REG_STATUS_DISABLED;
                     lblErrorMsg.Text = "DEVICE ID IS INVALID";
                     conn.Close();
                     return;
                 }
 
-                if ( iRegistrationStatus == 1 || iRegistrationStatus == 2 )
+                if ( iRegistrationStatus == Constants.REG_STATUS_PENDING || iRegistrationStatus == Constants.REG_STATUS_APPROVED )
                 {
                     m_sUsername = sUsername;
                     m_sEmail = sEmail;
@@ -1518,7 +1518,7 @@ namespace CSImageUpload
             }
             else
             {
-                m_iDeviceRegistrationStatus = 0;
+                m_iDeviceRegistrationStatus = Constants.REG_STATUS_UNREGISTERED;
             }
 
 
@@ -1589,7 +1589,7 @@ namespace CSImageUpload
             conn.Close();
 
 
-            if ( m_iDeviceRegistrationStatus == 4 )
+            if ( m_iDeviceRegistrationStatus == Constants.REG_STATUS_DISABLED )
             {
                 string sAlertMsg = "This device has been disabled.";
                 sAlertMsg += (m_sRegistrationMsg.Length > 0 ? "\n\n" + m_sRegistrationMsg : "" );
@@ -1705,25 +1705,25 @@ namespace CSImageUpload
                         switch ( sResult )
                         {
                             case "PENDING":
-                                this.m_iDeviceRegistrationStatus = 1;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_PENDING;
                                 break;
 
                             case "APPROVED":
-                                this.m_iDeviceRegistrationStatus = 2;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_APPROVED;
                                 break;
 
                             case "DISABLED":
-                                this.m_iDeviceRegistrationStatus = 4;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_DISABLED;
                                 this.m_sLastError = sMsg;
                                 break;
 
                             case "REJECTED":
-                                this.m_iDeviceRegistrationStatus = 3;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_NOT_APPROVED;
                                 this.m_sLastError = sMsg;
                                 break;
 
                             default:
-                                this.m_iDeviceRegistrationStatus = 0;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_UNREGISTERED;
                                 break;
                         }
 
@@ -1761,14 +1761,14 @@ namespace CSImageUpload
                         //
                         if ( sResult == "0" )
                         {
-                            this.m_iDeviceRegistrationStatus = 4;
+                            this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_DISABLED;
                             this.m_sLastError = sMsg;
                             this.m_sDeviceMsg = sMsg;
                             return 0;
                         }
                         else if ( sResult == "-1" )
                         {
-                            this.m_iDeviceRegistrationStatus = 0;
+                            this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_UNREGISTERED;
                         }
                         break;
                     }
@@ -2025,25 +2025,25 @@ namespace CSImageUpload
                         switch ( sResult )
                         {
                             case "PENDING":
-                                this.m_iDeviceRegistrationStatus = 1;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_PENDING;
                                 break;
  
                             case "APPROVED":
-                                this.m_iDeviceRegistrationStatus = 2;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_APPROVED;
                                 break;
  
                             case "DISABLED":
-                                this.m_iDeviceRegistrationStatus = 4;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_DISABLED;
                                 this.m_sLastError = sMsg;
                                 break;
  
                             case "REJECTED":
-                                this.m_iDeviceRegistrationStatus = 3;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_NOT_APPROVED;
                                 this.m_sLastError = sMsg;
                                 break;
 
                             default:
-                                this.m_iDeviceRegistrationStatus = 0;
+                                this.m_iDeviceRegistrationStatus = Constants.REG_STATUS_UNREGISTERED;
                                 break;
                         }
 
@@ -2141,7 +2141,7 @@ namespace CSImageUpload
 
                 if ( iRet == 0 )
                 {
-                    m_iDeviceRegistrationStatus = 4;
+                    m_iDeviceRegistrationStatus = Constants.REG_STATUS_DISABLED;
                     this.DisplayAlertMsg( "Device Disabled", this.m_sLastError, false );
                 }
 
@@ -2196,7 +2196,7 @@ namespace CSImageUpload
             }
 
             int iUploadsPending = 0;
-            iUploadsPending = conn.CreateCommand("SELECT COUNT(*) FROM SQLUpload WHERE UploadStatus NOT IN (?, ?, ?)", 4, 5, 8).ExecuteScalar<int>();
+            iUploadsPending = conn.CreateCommand("SELECT COUNT(*) FROM SQLUpload WHERE UploadStatus NOT IN (?, ?, ?)", Constants.UPLOAD_STATUS_VERIFIED, Constants.UPLOAD_STATUS_COMPLETE, Constants.UPLOAD_STATUS_FAILED).ExecuteScalar<int>();
             conn.Close();
 
             if ( iUploadsPending > 0)
