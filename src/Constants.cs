@@ -101,10 +101,10 @@ namespace CSImageUpload
         public static string FILE_HASH_DEFAULT           = "B44ED0A9713A407CA787B672BF6FA432";
 
         //Activity Result Intent Values
-        public static string INTENT_RESULT_ImageList        = "com.calnenex.droid.CSImageUpload.IMAGE_LIST";
         /// <summary>
         /// Keys for result values that screens return to their caller through SetResult.
         /// </summary>
+        public static string INTENT_RESULT_ImageList        = "com.calnenex.droid.CSImageUpload.IMAGE_LIST";
         public static string INTENT_RESULT_DEV_REG_Username = "com.calnenex.droid.CSImageUpload.DEVREG.USERNAME";
         public static string INTENT_RESULT_DEV_REG_Password = "com.calnenex.droid.CSImageUpload.DEVREG.PASSWORD";
         public static string INTENT_RESULT_DEV_REG_Email    = "com.calnenex.droid.CSImageUpload.DEVREG.EMAIL";
@@ -116,10 +116,10 @@ namespace CSImageUpload
         public static string INTENT_RESULT_UpdateApplication = "com.calnenex.droid.CSImageUpload.UPDATE_APPLICATION";
 
         //Web Service Return Values
-        public static string WS_RESPONSE_TYPE_SiteCodes             = "com.calnenex.droid.CSImageUpload.WSRESP.SiteCodes";
         /// <summary>
         /// Tags that identify which web-service call a response belongs to.
         /// </summary>
+        public static string WS_RESPONSE_TYPE_SiteCodes             = "com.calnenex.droid.CSImageUpload.WSRESP.SiteCodes";
         public static string WS_RESPONSE_TYPE_Registration           = "com.calnenex.droid.CSImageUpload.WSRESP.Registration";
         public static string WS_RESPONSE_TYPE_ServerRegistration     = "com.calnenex.droid.CSImageUpload.WSRESP.ServerRegistration";
         public static string WS_RESPONSE_TYPE_Verification           = "com.calnenex.droid.CSImageUpload.WSRESP.Verification";
