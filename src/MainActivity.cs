@@ -1485,17 +1485,17 @@ namespace CSImageUpload
             SQLiteConnection conn;
             conn = new SQLiteConnection(m_sDBPath, true);
 
-            var iRegisteredDevices = conn.Query<SQLDeviceRegistration>("SELECT * FROM SQLDeviceRegistration ORDER BY RegistrationID DESC");
+            var oRegisteredDevices = conn.Query<SQLDeviceRegistration>("SELECT * FROM SQLDeviceRegistration ORDER BY RegistrationID DESC");
 
-            if(iRegisteredDevices.Count > 0)
+            if(oRegisteredDevices.Count > 0)
             {
-                sDeviceID = iRegisteredDevices[0].DeviceID;
-                string sUsername = iRegisteredDevices[0].Username;
-                string sEmail = iRegisteredDevices[0].Email;
-                string sAgencyName = iRegisteredDevices[0].AgencyName;
-                string sPersonName = iRegisteredDevices[0].PersonName;
-                int iRegistrationStatus = iRegisteredDevices[0].RegistrationStatus;
-                m_sRegistrationMsg = (iRegisteredDevices[0].RegistrationMsg == null ? "" : iRegisteredDevices[0].RegistrationMsg);
+                sDeviceID = oRegisteredDevices[0].DeviceID;
+                string sUsername = oRegisteredDevices[0].Username;
+                string sEmail = oRegisteredDevices[0].Email;
+                string sAgencyName = oRegisteredDevices[0].AgencyName;
+                string sPersonName = oRegisteredDevices[0].PersonName;
+                int iRegistrationStatus = oRegisteredDevices[0].RegistrationStatus;
+                m_sRegistrationMsg = (oRegisteredDevices[0].RegistrationMsg == null ? "" : oRegisteredDevices[0].RegistrationMsg);
 
                 if ( sDeviceID != m_sDeviceID )
                 {
