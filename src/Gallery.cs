@@ -329,8 +329,7 @@ namespace CSImageUpload
                     }
                     else if (iFieldValidationErrorCount > 0)
                     {
-                        string sMessage = sFieldValidationErrorMsg;
-                        Toast toast = Toast.MakeText(this, sMessage, ToastLength.Long);
+                        Toast toast = Toast.MakeText(this, sFieldValidationErrorMsg, ToastLength.Long);
                         toast.SetGravity(GravityFlags.Center, 0, 0);
                         toast.Show();
                         Log.Warn(Constants.LOG_TAG, "Gallery.bntOK.Click - Attempt to upload images with field validation errors: " + sFieldValidationErrorMsg);

@@ -1428,7 +1428,6 @@ namespace CSImageUpload
 
                 for ( int i = 0; i < m_oAdditionalFields.Count; i++ )
                 {
-                    oField = new AdditionalField();
                     oField = m_oAdditionalFields[i];
 
                     oConfig = new SQLConfigurationFields
@@ -1871,7 +1870,7 @@ namespace CSImageUpload
                     foreach (JToken configFieldList in body["configurationfields"])
                     {
                         AdditionalField oField = new AdditionalField();
-                        List<FieldAttribute> oAttributes = new List<FieldAttribute>();
+                        List<FieldAttribute> oAttributes;
 
                         oField.SortIndex = (int)configFieldList["sortindex"];
                         oField.ColumnName = (string)configFieldList["columnname"];
@@ -1908,10 +1907,10 @@ namespace CSImageUpload
                             {
                                 foreach (JToken t in validation["attributes"])
                                 {
-                                    JToken prop = (JToken)t["attributename"].ToString().ToLower();
-                                    JToken value = (JToken)t["attributevalue"].ToString().ToUpper();
+                                    string prop = t["attributename"].ToString().ToLower();
+                                    string value = t["attributevalue"].ToString().ToUpper();
 
-                                    oAttributes.Add(new FieldAttribute { AttributeName = (string)prop, AttributeValue = (string)value });
+                                    oAttributes.Add(new FieldAttribute { AttributeName = prop, AttributeValue = value });
                                 }
                             }
                         }
